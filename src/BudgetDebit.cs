@@ -1,0 +1,18 @@
+/*
+ * Skips FinanceManager.Debit when the amount would dip into the funds Funding.Held reports; a
+ * missing account counts as a zero balance.
+ */
+using HarmonyLib;
+
+namespace SeparateWallets
+{
+    [HarmonyPatch(typeof(FinanceManager), nameof(FinanceManager.Debit))]
+    internal static class BudgetDebit
+    {
+        private static bool Prefix(FinanceManager __instance, ulong steamId, int amount)
+        {
+            int marked = Funding.Held(steamId);
+            return marked == 0 || amount <= (__instance.GetAccount(steamId)?.balance ?? 0) - marked;
+        }
+    }
+}
