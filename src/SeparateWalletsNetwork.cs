@@ -21,6 +21,8 @@ internal struct FreeBudgetRate : NetworkMessage
     internal byte Percent;
 }
 
+internal struct FreeBudgetRelease : NetworkMessage { }
+
 internal struct FreeBudgetState : NetworkMessage
 {
     internal byte Percent;
