@@ -73,8 +73,7 @@ internal static class Program
         double next = 0;
         while (running)
         {
-            while (running && input.TryDequeue(out string line))
-                if (line.Trim().Length > 0) Execute(line.Trim());
+            if (input.TryDequeue(out string line) && line.Trim().Length > 0) Execute(line.Trim());
             if (!running) break;
             Engine.RunFrame(Frame);
             if (!host && !NetworkClient.isConnected) break;

@@ -578,11 +578,6 @@ public sealed class WalletMenu : MonoBehaviour
         var menu = GameMenu.instance;
         if (menu == null || !NetworkClient.ready || NetworkClient.localPlayer == null
             || KeybindPanel.IsRebinding) return;
-        if (IsVisible)
-        {
-            menu.Close();
-            return;
-        }
         // The toggle is ignored while a text field has focus, so typing the key into a field does
         // not open or close the wallet.
         if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != null)
@@ -590,6 +585,11 @@ public sealed class WalletMenu : MonoBehaviour
             var field = EventSystem.current.currentSelectedGameObject
                 .GetComponent<TMP_InputField>();
             if (field != null && field.isFocused) return;
+        }
+        if (IsVisible)
+        {
+            menu.Close();
+            return;
         }
         if (UpgradePanel.Instance != null && UpgradePanel.Instance.IsOpen)
             UpgradePanel.Instance.CloseToGame();

@@ -193,8 +193,8 @@ namespace TMPro
         public Color caretColor;
         private string current = "";
 
-        /// The field has focus while it is the selected object of the event system.
-        public bool isFocused => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
+        /// A visible field has focus while it is the selected object of the event system.
+        public bool isFocused => isActiveAndEnabled && EventSystem.current?.currentSelectedGameObject == gameObject;
 
         public string text
         {
