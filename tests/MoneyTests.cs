@@ -4,6 +4,7 @@ using Xunit;
 
 namespace SeparateWallets.Tests;
 
+[Collection("engine")]
 public class MoneyTests
 {
     [Fact]
