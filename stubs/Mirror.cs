@@ -113,12 +113,13 @@ namespace Mirror
         public bool isAuthenticated, isReady;
         public NetworkIdentity identity;
         internal TcpClient socket;
+        internal NetworkStream stream;
 
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
         {
             byte[] frame = Frames.Pack(message);
             if (socket == null) NetworkClient.incoming.Enqueue(frame);
-            else Frames.Write(socket.GetStream(), frame);
+            else Frames.Write(stream, frame);
         }
 
         internal void Close() => socket?.Close();
@@ -187,8 +188,9 @@ namespace Mirror
                     {
                         var conn = new NetworkConnectionToClient { socket = accepting.AcceptTcpClient() };
                         conn.socket.NoDelay = true;
+                        conn.stream = conn.socket.GetStream();
                         incoming.Enqueue((conn, Array.Empty<byte>()));
-                        new Thread(() => Frames.ReadLoop(conn.socket.GetStream(), frame => incoming.Enqueue((conn, frame))))
+                        new Thread(() => Frames.ReadLoop(conn.stream, frame => incoming.Enqueue((conn, frame))))
                             { IsBackground = true }.Start();
                     }
                 }
@@ -222,7 +224,7 @@ namespace Mirror
                 if (!active) continue;
                 if (item.frame == null)
                 {
-                    if (connections.Remove(item.conn.connectionId)) Disconnected?.Invoke(item.conn);
+                    if (connections.Remove(item.conn.connectionId)) Engine.Guard(() => Disconnected?.Invoke(item.conn));
                 }
                 else if (item.frame.Length == 0) connections[item.conn.connectionId] = item.conn;
                 else if (connections.ContainsKey(item.conn.connectionId))
@@ -230,7 +232,7 @@ namespace Mirror
                     var reader = new NetworkReader(item.frame, 4);
                     if (handlers.TryGetValue(BitConverter.ToInt32(item.frame, 0), out var handler)
                         && (item.conn.isAuthenticated || !handler.auth))
-                        handler.run(item.conn, reader);
+                        Engine.Guard(() => handler.run(item.conn, reader));
                 }
             }
             if (!active) return;
@@ -249,6 +251,7 @@ namespace Mirror
         private static readonly Dictionary<int, Action<NetworkReader>> handlers = new();
         internal static readonly ConcurrentQueue<byte[]> incoming = new();
         private static TcpClient socket;
+        private static NetworkStream stream;
 
         static NetworkClient() => ReplaceHandler<TimeMessage>(m => NetworkTime.Received(m.Time));
 
@@ -262,7 +265,7 @@ namespace Mirror
             if (!isConnected) return;
             byte[] frame = Frames.Pack(message);
             if (socket == null) NetworkServer.incoming.Enqueue((NetworkServer.localConnection, frame));
-            else Frames.Write(socket.GetStream(), frame);
+            else Frames.Write(stream, frame);
         }
 
         /// Connects to a host on 127.0.0.1.
@@ -270,8 +273,8 @@ namespace Mirror
         {
             socket = new TcpClient(address, port) { NoDelay = true };
             isConnected = true;
-            var stream = socket.GetStream();
-            new Thread(() => Frames.ReadLoop(stream, frame => incoming.Enqueue(frame))) { IsBackground = true }.Start();
+            var reading = stream = socket.GetStream();
+            new Thread(() => Frames.ReadLoop(reading, frame => incoming.Enqueue(frame))) { IsBackground = true }.Start();
         }
 
         /// The host's own client: it shares the server's spawned objects.
@@ -298,7 +301,7 @@ namespace Mirror
                 if (!isConnected) continue;
                 if (frame == null) { Disconnected?.Invoke(); continue; }
                 if (handlers.TryGetValue(BitConverter.ToInt32(frame, 0), out var handler))
-                    handler(new NetworkReader(frame, 4));
+                    Engine.Guard(() => handler(new NetworkReader(frame, 4)));
             }
         }
     }

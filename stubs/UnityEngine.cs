@@ -204,8 +204,14 @@ namespace UnityEngine
                         | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 methods[(type, message)] = method;
             }
-            try { method?.Invoke(component, null); }
-            catch (TargetInvocationException e) { Console.WriteLine("[exception] " + e.InnerException); }
+            if (method != null) Guard(() => method.Invoke(component, null));
+        }
+
+        /// Logs an exception of the game's code, as Unity does, and goes on.
+        internal static void Guard(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { Console.WriteLine("[exception] " + (e is TargetInvocationException ? e.InnerException : e)); }
         }
     }
 
