@@ -58,6 +58,29 @@ public class FundingRuleTests
         Funding.Respond(conn, new FundingVote { Id = request.Id, Revision = request.Revision, Action = FundingVote.Confirm, Cents = cents });
 
     [Fact]
+    public void TheFreeBudgetPlanCoversTheWholeGapAndRotatesTheExtraCent()
+    {
+        InProcessHost.Start();
+        foreach (ulong id in new ulong[] { 5005, 6006 })
+        {
+            NetworkConnectionToClient conn = InProcessHost.AddPlayer(id, "Crew " + id).netIdentity.connectionToClient;
+            FundingNet.Join(conn);
+            FreeBudgetNet.Join(conn);
+            FinanceManager.instance.Credit(id, 1000, "Crew " + id, "Reason_CashIn", false);
+        }
+        var payments = new System.Collections.Generic.Dictionary<ulong, int>();
+        Assert.True(FreeBudget.TryPlan(FinanceManager.instance, 2001, 51, payments, 0, out ulong next));
+        Assert.Equal((26, 25, 5005ul), (payments[5005], payments[6006], next));
+        payments.Clear();
+        Assert.True(FreeBudget.TryPlan(FinanceManager.instance, 2001, 51, payments, next, out next));
+        Assert.Equal((25, 26, 6006ul), (payments[5005], payments[6006], next));
+        payments.Clear();
+        Assert.False(FreeBudget.TryPlan(FinanceManager.instance, 2001, 201, payments, next, out ulong unchanged));
+        Assert.Empty(payments);
+        Assert.Equal(6006ul, unchanged);
+    }
+
+    [Fact]
     public void HeldCentsGrowWithIncomeAndShrinkWithSpending()
     {
         var account = new FinanceManager.PlayerAccount { steamId = 7, balance = 1155 };
