@@ -94,8 +94,8 @@ internal static class Program
         {
             if (!Run(word[0], word, rest)) Console.WriteLine("error: unknown command " + word[0]);
         }
-        catch (Exception e) when (e is InvalidOperationException || e is FormatException || e is IndexOutOfRangeException
-            || e is OverflowException || e is System.IO.IOException)
+        catch (Exception e) when (e is InvalidOperationException || e is FormatException || e is ArgumentException
+            || e is IndexOutOfRangeException || e is OverflowException || e is System.IO.IOException)
         {
             Console.WriteLine("error: " + e.Message);
         }
