@@ -583,7 +583,7 @@ public sealed class MyNetworkManager : NetworkManager
         PlayerController player = conn.identity.GetComponent<PlayerController>();
         NetworkServer.spawned.Remove(conn.identity.netId);
         GameManager.instance.players.Remove(player);
-        Broadcast(new Despawn { NetId = conn.identity.netId }, null);
+        Broadcast(_ => new Despawn { NetId = conn.identity.netId });
         Destroy(conn.identity.gameObject);
         Console.WriteLine($"[net] {player.steamName} left");
     }
@@ -608,7 +608,7 @@ public sealed class MyNetworkManager : NetworkManager
         NetworkServer.Spawn(player.netIdentity);
         conn.identity = player.netIdentity;
         sent[player.netId] = (0, false);
-        Broadcast(default(Spawn), player);
+        Broadcast(to => SpawnOf(player, to == conn));
         Console.WriteLine($"[net] {name} joined");
         if (conn == NetworkServer.localConnection) FinanceManager.instance.CmdRequestAccount(steamId, name);
     }
@@ -637,15 +637,11 @@ public sealed class MyNetworkManager : NetworkManager
         SteamId = player.steamId, Name = player.steamName, Index = player.index, Balance = player.balanceCents
     };
 
-    /// Sends to every joined remote client; a spawn of a player is owned by that player's client.
-    private static void Broadcast<T>(T message, PlayerController spawned) where T : struct, NetworkMessage
+    /// Sends each joined remote client its message.
+    private static void Broadcast<T>(Func<NetworkConnectionToClient, T> message) where T : struct, NetworkMessage
     {
         foreach (NetworkConnectionToClient conn in NetworkServer.connections.Values.ToList())
-            if (conn.isReady && conn != NetworkServer.localConnection)
-            {
-                if (spawned == null) conn.Send(message);
-                else conn.Send(SpawnOf(spawned, conn == spawned.netIdentity.connectionToClient));
-            }
+            if (conn.isReady && conn != NetworkServer.localConnection) conn.Send(message(conn));
     }
 
     private void OnSpawn(Spawn m)
@@ -679,7 +675,7 @@ public sealed class MyNetworkManager : NetworkManager
             var state = (player.balanceCents, player.balanceKnown);
             if (sent.TryGetValue(player.netId, out var last) && last == state) continue;
             sent[player.netId] = state;
-            Broadcast(new PlayerState { NetId = player.netId, Balance = state.balanceCents, Known = state.balanceKnown }, null);
+            Broadcast(_ => new PlayerState { NetId = player.netId, Balance = state.balanceCents, Known = state.balanceKnown });
         }
     }
 }

@@ -5,9 +5,9 @@ namespace SeparateWallets.Tests;
 public class FundingTests
 {
     /// Bob joins the host, and both are paid, once Bob knows the host supports wallets.
-    private static Peer Ready(Peer host, string alice, string bobs)
+    private static Peer Ready(Peer host, int port, string alice, string bobs)
     {
-        var bob = Peer.Join(int.Parse(host.WaitFor("listening on").Split(':')[^1]), "Bob", "1002");
+        var bob = Peer.Join(port, "Bob", "1002");
         bob.Send("key F8");
         bob.Screen("Choose a player");
         bob.Send("key F8");
@@ -19,8 +19,8 @@ public class FundingTests
     [Fact]
     public void CrewmatesPledgeTowardAPurchaseTheBuyerCannotAfford()
     {
-        using var host = Peer.Host(out _);
-        using var bob = Ready(host, "3000", "5000");
+        using var host = Peer.Host(out int port);
+        using var bob = Ready(host, port, "3000", "5000");
         host.Send("buy tool Drill");
         bob.WaitFor("[chat] Crew funding: Alice needs $20.00 for Drill. Press F8 and choose Crew funding to contribute.");
         host.Send("buy upgrade Speed Upgrade");
@@ -35,8 +35,8 @@ public class FundingTests
     [Fact]
     public void ARequestEndsWhenCanceledExpiredOrTheBuyerLeaves()
     {
-        using var host = Peer.Host(out _);
-        var bob = Ready(host, "4000", "3000");
+        using var host = Peer.Host(out int port);
+        var bob = Ready(host, port, "4000", "3000");
         host.Send("buy tool Laser");
         host.WaitFor("The crew needs another $130.00 to afford this purchase.");
         host.Send("buy tool Drill", "key F8", "click Crew funding", "click Cancel request");
@@ -52,8 +52,8 @@ public class FundingTests
     [Fact]
     public void FreeBudgetCoversAShortfallAtOnceAndItsTabChangesTheRate()
     {
-        using var host = Peer.Host(out _);
-        using var bob = Ready(host, "4600", "5000");
+        using var host = Peer.Host(out int port);
+        using var bob = Ready(host, port, "4600", "5000");
         host.Send("buy tool Drill");
         bob.WaitFor("[chat] Crew funding: Alice used $4.00 of crew Free Budget to buy Drill.");
         Assert.Equal(new[] { "account 1001 Alice 0", "account 1002 Bob 4600" }, host.Run("accounts"));
@@ -70,8 +70,8 @@ public class FundingTests
     [Fact]
     public void OtherPluginsRunToolPurchasesWithAReplayedOption()
     {
-        using var host = Peer.Host(out _);
-        using var bob = Ready(host, "6000", "5000");
+        using var host = Peer.Host(out int port);
+        using var bob = Ready(host, port, "6000", "5000");
         Assert.Contains("optionbuy pending=False PersonalWallets=True ToolFundingAvailable=True", host.Run("optionbuy Alice Drill gold"));
         Assert.Contains("optionbuy pending=True PersonalWallets=True ToolFundingAvailable=True", host.Run("optionbuy Alice Drill gold"));
         bob.Send("key F8", "click Crew funding", "slide Pledge amount 1", "click Confirm pledge");
