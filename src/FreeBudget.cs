@@ -88,7 +88,7 @@ namespace SeparateWallets
             long total = (long)income * allowance.percent + allowance.hundredths;
             // Capped at the balance, which already includes the income because Earn runs after the
             // balance write.
-            allowance.cents = (int)Math.Min(account.balance, allowance.cents + total / 100);
+            allowance.cents = (int)Math.Min(Math.Max(0, account.balance), allowance.cents + total / 100);
             allowance.hundredths = (int)(total % 100);
         }
         internal static void Spent(FinanceManager.PlayerAccount account, int previousBalance, BudgetMove receipt)
@@ -100,14 +100,14 @@ namespace SeparateWallets
             // Accounts without an entry are not given one here, so they report nothing marked.
             if (allowances.TryGetValue(account, out var allowance))
             {
-                int previous = Math.Min(allowance.cents, previousBalance);
+                int previous = Math.Min(allowance.cents, Math.Max(0, previousBalance));
                 // With MarkedFirst the spend comes out of held cents first; otherwise held cents
                 // only shrink to fit the new balance. Example: 300 held while the balance goes
                 // from 1000 to 600 leaves 0 held and MarkedSpent 300 with MarkedFirst, or 300 held
                 // and MarkedSpent 0 without it.
                 allowance.cents = receipt != null && receipt.MarkedFirst
                     ? Math.Max(0, previous - spent)
-                    : Math.Min(previous, account.balance);
+                    : Math.Min(previous, Math.Max(0, account.balance));
                 marked = previous - allowance.cents;
             }
             // These values carry over to the receiving write of the same transfer, where Received
@@ -134,7 +134,7 @@ namespace SeparateWallets
             if (receipt.RestoreOnReceipt > 0)
             {
                 var allowance = For(account);
-                allowance.cents = (int)Math.Min(account.balance, (long)allowance.cents + Math.Min(amount, receipt.RestoreOnReceipt));
+                allowance.cents = (int)Math.Min(Math.Max(0, account.balance), (long)allowance.cents + Math.Min(amount, receipt.RestoreOnReceipt));
             }
         }
         /// <summary>

@@ -10,7 +10,7 @@ namespace SeparateWallets {
         /// </summary>
         internal static int Divide(int cents, IReadOnlyList<int> balances, int start, int[] shares, out int lastExtra) {
             var limits = new int[balances.Count];
-            for (int i = 0; i < limits.Length; i++) limits[i] = int.MaxValue - balances[i];
+            for (int i = 0; i < limits.Length; i++) limits[i] = int.MaxValue - Math.Max(0, balances[i]);
             return DivideByCapacity(cents, limits, start, shares, out lastExtra);
         }
 

@@ -834,7 +834,7 @@ namespace SeparateWallets
         {
             int[] limits = new int[balances.Count];
             for (int i = 0; i < limits.Length; i++)
-                limits[i] = int.MaxValue - balances[i];
+                limits[i] = int.MaxValue - Math.Max(0, balances[i]);
             return DivideByCapacity(cents, limits, start, shares, out lastExtra);
         }
 

@@ -85,7 +85,7 @@ namespace SeparateWallets {
             if (income <= 0) return;
             var row = For(account);
             long credit = (long)income * row.percent + row.hundredths;
-            row.cents = (int)Math.Min(account.balance, row.cents + credit / 100);
+            row.cents = (int)Math.Min(Math.Max(0, account.balance), row.cents + credit / 100);
             row.hundredths = (int)(credit % 100);
         }
 
@@ -100,10 +100,10 @@ namespace SeparateWallets {
             var releasedMarks = 0;
             FreeBudgetAllowance row;
             if (allowances.TryGetValue(account, out row)) {
-                var before = Math.Min(row.cents, previousBalance);
+                var before = Math.Min(row.cents, Math.Max(0, previousBalance));
                 row.cents = receipt != null && receipt.MarkedFirst
                     ? Math.Max(0, before - spent)
-                    : Math.Min(before, account.balance);
+                    : Math.Min(before, Math.Max(0, account.balance));
                 releasedMarks = before - row.cents;
             }
             if (receipt == null) return;
@@ -123,7 +123,7 @@ namespace SeparateWallets {
             if (receipt.FromReserve) Earn(account, Math.Min(amount, receipt.MarkedSpent));
             if (receipt.RestoreOnReceipt <= 0) return;
             var row = For(account);
-            row.cents = (int)Math.Min(account.balance,
+            row.cents = (int)Math.Min(Math.Max(0, account.balance),
                 (long)row.cents + Math.Min(amount, receipt.RestoreOnReceipt));
         }
 

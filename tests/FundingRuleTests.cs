@@ -101,5 +101,10 @@ public class FundingRuleTests
         Assert.Equal((200, 100), (FreeBudget.Marked(account), plain.MarkedSpent));
         account.balance = -5;
         Assert.Equal(0, FreeBudget.Marked(account));
+        FreeBudget.Spent(account, 200, plain);
+        Assert.Equal((0, 200), (FreeBudget.For(account).cents, plain.MarkedSpent));
+        account.balance = -4;
+        FreeBudget.Earn(account, 1);
+        Assert.Equal(0, FreeBudget.For(account).cents);
     }
 }
