@@ -12,7 +12,7 @@ namespace SeparateWallets
     {
         internal bool MarkedFirst;
         /// <summary>
-        /// Set when the sending account is the ulong.MaxValue account.
+        /// Set when the sending account is the Crew account.
         /// </summary>
         internal bool FromReserve;
         internal int Sent;

@@ -12,7 +12,7 @@ namespace SeparateWallets
     {
         private static bool Prefix(ulong steamId, string displayName, NetworkConnectionToClient sender)
         {
-            if (!GameMode.IsIncremental || steamId != ulong.MaxValue || displayName != "SeparateWallets/transfer/1?")
+            if (!GameMode.IsIncremental || steamId != ulong.MaxValue || displayName != Wire.CapabilityQuery)
                 return true;
             if (Wallets.Eligible(sender, out _))
                 sender.Send(new WalletReplyV1 { Number = 0, Status = Decision.Available });

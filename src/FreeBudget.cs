@@ -44,14 +44,14 @@ namespace SeparateWallets
         private static readonly ConditionalWeakTable<FinanceManager.PlayerAccount, FreeBudgetAllowance> allowances =
             new ConditionalWeakTable<FinanceManager.PlayerAccount, FreeBudgetAllowance>();
         /// <summary>
-        /// Creates an entry on first access; the ulong.MaxValue account starts at 100 percent and
+        /// Creates an entry on first access; the Crew account starts at 100 percent and
         /// every other account at DefaultPercent.
         /// </summary>
         internal static FreeBudgetAllowance For(FinanceManager.PlayerAccount account) =>
             allowances.GetValue(account, a => new FreeBudgetAllowance
             {
                 playerId = a.steamId,
-                percent = a.steamId == ulong.MaxValue ? 100 : DefaultPercent
+                percent = a.steamId == Wallets.Crew ? 100 : DefaultPercent
             });
         /// <summary>
         /// Does not create an entry. Example: 500 held on a 300 balance reads 300, and on a
@@ -116,7 +116,7 @@ namespace SeparateWallets
             {
                 receipt.Sent = spent;
                 receipt.MarkedSpent = marked;
-                receipt.FromReserve = account.steamId == ulong.MaxValue;
+                receipt.FromReserve = account.steamId == Wallets.Crew;
             }
         }
         internal static void Received(FinanceManager.PlayerAccount account, int amount, BudgetMove receipt)
@@ -125,7 +125,7 @@ namespace SeparateWallets
                 return;
             receipt.Received = amount;
             // Received relies on what Spent stored on this receipt. Cents that left the
-            // ulong.MaxValue account's held funds count as income for the receiver, limited to
+            // Crew account's held funds count as income for the receiver, limited to
             // what arrived, so Earn holds only the receiver's percent of it.
             if (receipt.FromReserve)
                 Earn(account, Math.Min(amount, receipt.MarkedSpent));
@@ -202,9 +202,9 @@ namespace SeparateWallets
                     row.percent >= 0 && row.percent <= 100)
                 {
                     var allowance = For(account);
-                    // The ulong.MaxValue account is forced back to 100 percent whatever the row
+                    // The Crew account is forced back to 100 percent whatever the row
                     // says; cents are clamped to the balance and hundredths to 0 through 99.
-                    allowance.percent = account.steamId == ulong.MaxValue ? 100 : row.percent;
+                    allowance.percent = account.steamId == Wallets.Crew ? 100 : row.percent;
                     allowance.cents = Math.Max(0, Math.Min(account.balance, row.cents));
                     allowance.hundredths = Math.Min(99, Math.Max(0, row.hundredths));
                 }

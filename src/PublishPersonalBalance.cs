@@ -1,5 +1,5 @@
 /*
- * ulong.MaxValue marks the reserved account; a null account, any other id, or a non-incremental
+ * Wallets.Crew marks the reserved account; a null account, any other id, or a non-incremental
  * game lets the original run.
  */
 using HarmonyLib;
@@ -12,6 +12,6 @@ internal static class PublishPersonalBalance
 {
     private static bool Prefix(FinanceManager.PlayerAccount account)
     {
-        return !(GameMode.IsIncremental && account != null && account.steamId == ulong.MaxValue);
+        return !(GameMode.IsIncremental && account != null && account.steamId == Wallets.Crew);
     }
 }

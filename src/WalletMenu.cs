@@ -647,7 +647,7 @@ public sealed class WalletMenu : MonoBehaviour
         commit = MakeButton(budgetCard, "Confirm pledge", SubmitPledge,
             24, 352, 259, 42, Lime, Ink);
         commitText = commit.GetComponentInChildren<TMP_Text>(true);
-        cancelBudget = MakeButton(budgetCard, "Cancel request", () => FundingNet.Submit(3, 0),
+        cancelBudget = MakeButton(budgetCard, "Cancel request", () => FundingNet.Submit(FundingVote.Cancel, 0),
             292, 352, 188, 42, Surface, Paper);
         feedback = MakeText(budgetCard, "", 24, 399, 456, 72, 16, Muted);
         feedback.textWrappingMode = TextWrappingModes.Normal;
@@ -684,8 +684,8 @@ public sealed class WalletMenu : MonoBehaviour
     {
         // With a confirmed pledge, the same button unconfirms it. Otherwise it submits the current
         // draft.
-        if (FundingNet.View.Mine > 0) FundingNet.Submit(2, 0);
-        else FundingNet.Submit(1, FundingNet.Draft);
+        if (FundingNet.View.Mine > 0) FundingNet.Submit(FundingVote.Withdraw, 0);
+        else FundingNet.Submit(FundingVote.Confirm, FundingNet.Draft);
     }
 
     private void RenderBudget()

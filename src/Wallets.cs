@@ -302,7 +302,7 @@ internal static class Wallets
         {
             if (shares[i] > 0)
             {
-                Move(finance, ulong.MaxValue, players[i].steamId, shares[i], "Crew", Display(players[i]),
+                Move(finance, Crew, players[i].steamId, shares[i], "Crew", Display(players[i]),
                     income ? new BudgetMove { MarkedFirst = true } : null);
             }
         }
