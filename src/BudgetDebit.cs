@@ -11,8 +11,8 @@ namespace SeparateWallets
     {
         private static bool Prefix(FinanceManager __instance, ulong steamId, int amount)
         {
-            int marked = Funding.Held(steamId);
-            return marked == 0 || amount <= (__instance.GetAccount(steamId)?.balance ?? 0) - marked;
+            int held = Funding.Held(steamId);
+            return held == 0 || amount <= (__instance.GetAccount(steamId)?.balance ?? 0) - held;
         }
     }
 }

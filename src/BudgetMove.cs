@@ -33,8 +33,8 @@ namespace SeparateWallets
     {
         private static bool Prefix(FinanceManager __instance, ulong fromSteamId, int cents)
         {
-            int marked = Funding.Held(fromSteamId);
-            return marked == 0 || cents <= (__instance.GetAccount(fromSteamId)?.balance ?? 0) - marked;
+            int held = Funding.Held(fromSteamId);
+            return held == 0 || cents <= (__instance.GetAccount(fromSteamId)?.balance ?? 0) - held;
         }
     }
 }

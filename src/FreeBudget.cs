@@ -234,8 +234,8 @@ namespace SeparateWallets
             yield return AccessTools.Method(typeof(FinanceManager), nameof(FinanceManager.ServerTransfer));
         }
 
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
+        private static IEnumerable<CodeInstruction> Transpiler(
+            IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
         {
             bool transfer = __originalMethod.Name == nameof(FinanceManager.ServerTransfer);
             var replacement = AccessTools.Method(typeof(FreeBudgetBalanceWrites), transfer ? nameof(Transfer) : nameof(Transaction));
@@ -321,7 +321,7 @@ namespace SeparateWallets
             // state is a byte, an int and a bool.
             Writer<FreeBudgetRate>.write = (w, m) => w.WriteByte(m.Percent);
             Reader<FreeBudgetRate>.read = r => new FreeBudgetRate { Percent = r.ReadByte() };
-            Writer<FreeBudgetRelease>.write = (a, b) => { };
+            Writer<FreeBudgetRelease>.write = (w, m) => { };
             Reader<FreeBudgetRelease>.read = r => default(FreeBudgetRelease);
             Writer<FreeBudgetState>.write = (w, m) => { w.WriteByte(m.Percent); w.WriteInt(m.Marked); w.WriteBool(m.Reply); };
             Reader<FreeBudgetState>.read = r => new FreeBudgetState { Percent = r.ReadByte(), Marked = r.ReadInt(), Reply = r.ReadBool() };
@@ -432,15 +432,15 @@ namespace SeparateWallets
             var account = FinanceManager.instance?.GetAccount(peer.Id);
             if (account == null)
                 return;
-            int status = FreeBudget.For(account).percent;
+            int percent = FreeBudget.For(account).percent;
             int marked = FreeBudget.Marked(account);
             // Skips sending when nothing changed and no reply is owed. A missing account sends
             // nothing and keeps any owed reply for later.
-            if (peer.OwesReply || status != peer.LastPercent || marked != peer.LastMarked)
+            if (peer.OwesReply || percent != peer.LastPercent || marked != peer.LastMarked)
             {
-                c.Send(new FreeBudgetState { Percent = (byte)status, Marked = marked, Reply = peer.OwesReply });
+                c.Send(new FreeBudgetState { Percent = (byte)percent, Marked = marked, Reply = peer.OwesReply });
                 peer.OwesReply = false;
-                peer.LastPercent = status;
+                peer.LastPercent = percent;
                 peer.LastMarked = marked;
             }
         }

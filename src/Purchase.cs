@@ -45,9 +45,7 @@ internal sealed class Purchase
         // With an option, its replay hook wraps the call, and WithOption sets the option again so
         // the re-entered OnBuy prefix captures it.
         if (Option == null) { method.Invoke(Shop, args); return; }
-        Option.ReplayWithOption(new Action(delegate {
-            WithOption(Option, new Action(delegate { method.Invoke(Shop, args); }));
-        }));
+        Option.ReplayWithOption(() => WithOption(Option, () => method.Invoke(Shop, args)));
     }
 
     internal bool Matches(Purchase other)

@@ -99,8 +99,8 @@ namespace SeparateWallets
         /// Each transfer is recorded before it is attempted, so Complete can refund partial moves
         /// in reverse order.
         /// </summary>
-        private readonly List<ValueTuple<FinanceManager.PlayerAccount, BudgetMove>> moved =
-            new List<ValueTuple<FinanceManager.PlayerAccount, BudgetMove>>();
+        private readonly List<(FinanceManager.PlayerAccount, BudgetMove)> moved =
+            new List<(FinanceManager.PlayerAccount, BudgetMove)>();
 
         private Funding(Purchase attempt, NetworkConnectionToClient conn, PlayerController player, int price, string reason)
         {
@@ -419,7 +419,7 @@ namespace SeparateWallets
 
                 FinanceManager.PlayerAccount account = finance.GetAccount(pledge.Key);
                 BudgetMove move = new BudgetMove { MarkedFirst = automatic };
-                moved.Add(new ValueTuple<FinanceManager.PlayerAccount, BudgetMove>(account, move));
+                moved.Add((account, move));
                 // Any partial transfer, or a sent, received or marked amount that differs from the
                 // pledge, aborts the purchase.
                 if (Wallets.Move(finance, pledge.Key, BuyerId, pledge.Value, account.displayName, BuyerName, move) != pledge.Value
@@ -613,7 +613,7 @@ namespace SeparateWallets
             // Clears leftover participants and any request before registering the vote handler;
             // the true argument makes Mirror require authenticated connections.
             StopServer();
-            NetworkServer.ReplaceHandler<FundingVote>(new Action<NetworkConnectionToClient, FundingVote>(Funding.Respond), true);
+            NetworkServer.ReplaceHandler<FundingVote>(Funding.Respond, true);
         }
 
         internal static void StopServer()
@@ -625,7 +625,7 @@ namespace SeparateWallets
         internal static void StartClient()
         {
             ResetClient();
-            NetworkClient.ReplaceHandler<FundingState>(new Action<FundingState>(Receive), true);
+            NetworkClient.ReplaceHandler<FundingState>(Receive, true);
         }
 
         internal static void ResetClient()

@@ -297,7 +297,7 @@ internal static class Wallets
         {
             return;
         }
-        int[] shares = Plan(finance, cents, players, out int extra);
+        int[] shares = Plan(finance, cents, players, out int left);
         for (int i = 0; i < players.Count; i++)
         {
             if (shares[i] > 0)
